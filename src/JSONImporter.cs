@@ -86,9 +86,7 @@ namespace CYVIVEX.Json
         /// <param name="updateInfo">Update info the function should append to</param>
         protected virtual void ImportItem(JsonDynamicItem item, Proxy parent, ref List<ProxyUpdateInformationBase> updateInfo)
         {
-            // Only the item's own DataIsValid method is called here; the virtual DataIsValid on
-            // this class plays no part in this check.
-            if (item != null && item.DataIsValid())
+            if (DataIsValid(item) && item.DataIsValid())
             {
                 MetaProxy metaProxy;
                 if (TryFindMetaProxy(item, out metaProxy))

@@ -113,9 +113,9 @@ namespace CYVIVEX.Json
                             value = o.Value;
 
                             // fix value type to be castable
-                            if (value is long)
+                            if (value is long and >= int.MinValue and <= int.MaxValue)
 
-                                // fix long value to int
+                                // fix long value to int where it fits
                                 value = Convert.ToInt32(value);
                             else if (value is double)
 
@@ -145,17 +145,24 @@ namespace CYVIVEX.Json
                 {
                     T temp = (T)valueType;
                     value = temp;
+                    return true;
                 }
                 else if (typeof(T).Equals(typeof(Guid)))
                 {
                     if (valueType is string strValue && Guid.TryParse(strValue, out Guid convertedType))
                     {
                         value = (T)(object)convertedType;
+                        return true;
                     }
                 }
-                // A found field still returns true when the value can't be cast or parsed to T;
-                // value then stays default(T).
-                return true;
+                else if (valueType is int or long && (typeof(T).Equals(typeof(long)) || typeof(T).Equals(typeof(double))))
+                {
+                    value = (T)Convert.ChangeType(valueType, typeof(T));
+                    return true;
+                }
+                // A found field that holds null, an object or an array still returns true with
+                // default(T); a value that can't be cast or parsed to T returns false.
+                return valueType == null;
             }
 
             return false;

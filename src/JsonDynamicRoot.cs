@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
+using System.Linq;
 using CYVIVEX.Kernel;
 
 namespace CYVIVEX.Json
@@ -62,9 +63,10 @@ namespace CYVIVEX.Json
                 // any other JSON value gives no items.
                 if (deserialized is JArray)
                 {
-                    foreach (dynamic item in deserialized)
+                    // Every element is cast before any is added, so an element that is not an
+                    // object throws with no items added.
+                    foreach (dynamic item in ((JArray)deserialized).Cast<JObject>().ToList())
                     {
-                        // The cast throws if an array element is not an object.
                         JObject result = (JObject)item;
                         AddItem(new JsonDynamicItem(result));
                     }

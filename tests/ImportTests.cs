@@ -87,6 +87,18 @@ namespace CYVIVEX.Json.Tests
             return execution.Results;
         }
 
+        private class RejectingImporter : JsonImporter
+        {
+            public RejectingImporter(CYVIVEXEnvironment environment, string json, IEnumerable<MetaProxy> targets) : base(environment, new JsonDynamicRoot(json), targets)
+            {
+            }
+
+            protected override bool DataIsValid(JsonDynamicItem item)
+            {
+                return !item.TryGetValue("Rejected", out object _);
+            }
+        }
+
         [Fact]
         public void HostFindsThePluginThroughItsMefExport()
         {
@@ -207,6 +219,26 @@ namespace CYVIVEX.Json.Tests
             Assert.Equal(new DateTime(2024, 3, 1), values["Installed"]);
             Assert.Equal(serial, values["Serial"]);
             Assert.Equal("radial", values["Kind"]);
+        }
+
+        [Fact]
+        public void IntegersAreReadAtTheWidthAskedFor()
+        {
+            var item = new JsonDynamicRoot("{\"Big\":3000000000,\"Small\":7}").Items()[0];
+
+            item.TryGetValue("Big", out long big);
+            item.TryGetValue("Small", out long small);
+            item.TryGetValue("Small", out double real);
+            Assert.False(item.TryGetValue("Big", out int _));
+            Assert.Equal(new object[] { 3000000000L, 7L, 7.0 }, new object[] { big, small, real });
+        }
+
+        [Fact]
+        public void RecordsTheImporterRejectsAreSkipped()
+        {
+            var results = new RejectingImporter(m_environment, "[{\"Proxy\":\"Unit\",\"Tag\":\"A\"},{\"Proxy\":\"Unit\",\"Tag\":\"B\",\"Rejected\":true}]", new[] { m_unit }).Import();
+
+            Assert.Equal("A", Assert.Single(results).ProxyInstance.Values["Tag"]);
         }
 
         [Fact]
