@@ -30,15 +30,15 @@ namespace CYVIVEX.Json
             if (children != null)
             {
                 //enum children
-                foreach (object _childCaract in children)
+                foreach (object child in children)
                 {
                     // Only object elements become child items; scalar entries are skipped. If
                     // "Children" is itself an object, its members are JProperty tokens and none
                     // are added.
-                    if (_childCaract is JObject _childObject)
+                    if (child is JObject childObject)
                     {
-                        var _child = new JsonDynamicItem(_childObject);
-                        AddChildren(_child);
+                        var childItem = new JsonDynamicItem(childObject);
+                        AddChildren(childItem);
                     }
                 }
             }
@@ -62,7 +62,7 @@ namespace CYVIVEX.Json
 
         #endregion Constructors
 
-        #region Overrides
+        #region Properties
 
         public List<JsonDynamicItem> Children
         {
@@ -79,7 +79,7 @@ namespace CYVIVEX.Json
             }
         }
 
-        #endregion Overrides
+        #endregion Properties
 
         #region Accessors
 
@@ -100,9 +100,9 @@ namespace CYVIVEX.Json
 
             // The first field whose name matches ignoring case wins; later matches are never
             // looked at.
-            foreach (var caract in Content)
+            foreach (var field in Content)
             {
-                var prop = (JProperty)caract;
+                var prop = (JProperty)field;
                 if (prop.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
                     if (prop.Value is not null)
@@ -117,10 +117,6 @@ namespace CYVIVEX.Json
 
                                 // fix long value to int where it fits
                                 value = Convert.ToInt32(value);
-                            else if (value is double)
-
-                                // fix double value to double
-                                value = Convert.ToDouble(value);
                         }
                     }
                     // True means the field exists even when value stayed null, for example when it
@@ -138,31 +134,30 @@ namespace CYVIVEX.Json
         public bool TryGetValue<T>(string name, out T value)
         {
             value = default(T);
-            if (TryGetValue(name, out var valueType))
+            if (TryGetValue(name, out var rawValue))
             {
                 // The type test fails on null, so a JSON null yields default(T).
-                if (valueType != null && valueType is T)
+                if (rawValue != null && rawValue is T)
                 {
-                    T temp = (T)valueType;
-                    value = temp;
+                    value = (T)rawValue;
                     return true;
                 }
                 else if (typeof(T).Equals(typeof(Guid)))
                 {
-                    if (valueType is string strValue && Guid.TryParse(strValue, out Guid convertedType))
+                    if (rawValue is string strValue && Guid.TryParse(strValue, out Guid guidValue))
                     {
-                        value = (T)(object)convertedType;
+                        value = (T)(object)guidValue;
                         return true;
                     }
                 }
-                else if (valueType is int or long && (typeof(T).Equals(typeof(long)) || typeof(T).Equals(typeof(double))))
+                else if (rawValue is int or long && (typeof(T).Equals(typeof(long)) || typeof(T).Equals(typeof(double))))
                 {
-                    value = (T)Convert.ChangeType(valueType, typeof(T));
+                    value = (T)Convert.ChangeType(rawValue, typeof(T));
                     return true;
                 }
                 // A found field that holds null, an object or an array still returns true with
                 // default(T); a value that can't be cast or parsed to T returns false.
-                return valueType == null;
+                return rawValue == null;
             }
 
             return false;
@@ -203,18 +198,18 @@ namespace CYVIVEX.Json
         /// <summary>
         /// Get the Item ExternalKey
         /// </summary>
-        public bool TryGetExternalKey(out string uid)
+        public bool TryGetExternalKey(out string externalKey)
         {
-            uid = Content.ExternalKey;
-            if (string.IsNullOrEmpty(uid))
+            externalKey = Content.ExternalKey;
+            if (string.IsNullOrEmpty(externalKey))
             {
-                uid = Content.Template;
-                if (string.IsNullOrEmpty(uid))
+                externalKey = Content.Template;
+                if (string.IsNullOrEmpty(externalKey))
                 {
-                    uid = Content.TemplateUID;
+                    externalKey = Content.TemplateUID;
                 }
             }
-            return !string.IsNullOrEmpty(uid);
+            return !string.IsNullOrEmpty(externalKey);
         }
 
         public override string ToString()
