@@ -211,13 +211,13 @@ namespace CYVIVEX.Json
                 // The first target meta proxy whose external key matches wins, so duplicate keys
                 // among targets resolve by enumeration order. The comparison is ordinal and case
                 // sensitive.
-                foreach (var tmp in TargetMetaProxies)
+                foreach (var targetMetaProxy in TargetMetaProxies)
                 {
-                    if (tmp.TryGetValue(nameof(ICyvivexHttpSupportRest.ExternalKey), out string val) &&
+                    if (targetMetaProxy.TryGetValue(nameof(ICyvivexHttpSupportRest.ExternalKey), out string val) &&
                         !string.IsNullOrEmpty(val) &&
                         key.Equals(val))
                     {
-                        return tmp;
+                        return targetMetaProxy;
                     }
                 }
             }
@@ -236,13 +236,13 @@ namespace CYVIVEX.Json
         {
             if (!string.IsNullOrEmpty(name))
             {
-                foreach (var tmp in TargetMetaProxies)
+                foreach (var targetMetaProxy in TargetMetaProxies)
                 {
                     // The name match is exact and case sensitive, and it returns the first target
                     // with that name.
-                    if (tmp.Name.Equals(name))
+                    if (targetMetaProxy.Name.Equals(name))
                     {
-                        return tmp;
+                        return targetMetaProxy;
                     }
                 }
             }
@@ -261,12 +261,12 @@ namespace CYVIVEX.Json
         {
             if (!string.IsNullOrEmpty(uid))
             {
-                foreach (var tmp in TargetMetaProxies)
+                foreach (var targetMetaProxy in TargetMetaProxies)
                 {
                     // A target lists its device ids in one semicolon separated value, for example
                     // "a;b;c" matches uid "b". Empty entries from doubled separators never match
                     // because the uid is required to be non-empty.
-                    if (tmp.TryGetValue("CDevices", out string cdev) &&
+                    if (targetMetaProxy.TryGetValue("CDevices", out string cdev) &&
                         !string.IsNullOrEmpty(cdev))
                     {
                         var uids = cdev.Split(';');
@@ -276,7 +276,7 @@ namespace CYVIVEX.Json
                             {
                                 if (id.Equals(uid))
                                 {
-                                    return tmp;
+                                    return targetMetaProxy;
                                 }
                             }
                         }
@@ -310,7 +310,7 @@ namespace CYVIVEX.Json
                     var keyProperty = keyProperties[0];
                     // A key of any type other than string, integer or Guid yields no key, so such
                     // records are always rejected.
-                    switch (keyProperties[0].PropertyType)
+                    switch (keyProperty.PropertyType)
                     {
                         case PropertyTypes.String:
                             // A key given in the record with a different JSON type may fail

@@ -65,10 +65,9 @@ namespace CYVIVEX.Json
                 {
                     // Every element is cast before any is added, so an element that is not an
                     // object throws with no items added.
-                    foreach (dynamic item in ((JArray)deserialized).Cast<JObject>().ToList())
+                    foreach (var item in ((JArray)deserialized).Cast<JObject>().ToList())
                     {
-                        JObject result = (JObject)item;
-                        AddItem(new JsonDynamicItem(result));
+                        AddItem(new JsonDynamicItem(item));
                     }
                     return;
                 }

@@ -54,7 +54,7 @@ namespace CYVIVEX.Json
                 }
                 catch (Exception e)
                 {
-                    CYVIVEXKernel.LogException(210000, this, e);
+                    CYVIVEXKernel.LogException(JsonLogCodes.EXC_READ_JSON, this, e);
                 }
             }
             else
